@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.IO;
 using System.Reflection;
+using System.Security;
 
 using Microsoft.TeamFoundation;
 using Microsoft.TeamFoundation.Client;
@@ -555,6 +556,8 @@ namespace SourceControl
                 this._fileStateCache = new FileStateDictionary("");
                 // The thread is created here but started only by Connect, once.
                 this.WorkingThread = new Thread(new ThreadStart(this.ThreadCallbackFunction));
+                // Its loop never ends, so it must not keep the studio's process alive.
+                this.WorkingThread.IsBackground = true;
             }
             catch (Exception ex)
             {
@@ -2356,7 +2359,7 @@ namespace SourceControl
                 InstanceGUID = new Guid();
                 return false;
             }
-            return false;
+            return true;
         }
 
         public string GetConfig()
