@@ -203,7 +203,7 @@ namespace Microsoft.TeamFoundation.Client
         {
             if (!Uri.IsLoopback)
             {
-                throw new TeamFoundationServiceUnavailableException("TF31002: Unable to connect to this Team Foundation Server: " + Uri + ". The server did not answer.");
+                throw new TeamFoundationServiceUnavailableException("Unable to connect to this Team Foundation Server: " + Uri + ". The server did not answer.");
             }
             HasAuthenticated = true;
         }
@@ -234,7 +234,6 @@ namespace Microsoft.TeamFoundation.Client
 
         internal TfsTeamProjectCollection(CollectionState collection) { _collection = collection; CatalogNode = new CatalogNode(collection, collection.Name); }
 
-        public Guid InstanceId { get { return _collection.Id; } }
         public string Name { get { return _collection.Name; } }
         public CatalogNode CatalogNode { get; }
 

@@ -405,8 +405,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             ItemType = record.Type;
             ItemId = record.Id;
             ChangesetId = state.ChangesetId;
-            ContentLength = state.Content == null ? 0 : state.Content.Length;
-            CheckinDate = state.Date;
             _content = state.Content;
         }
 
@@ -414,8 +412,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         public ItemType ItemType { get; }
         public int ItemId { get; }
         public int ChangesetId { get; }
-        public long ContentLength { get; }
-        public DateTime CheckinDate { get; }
 
         public void DownloadFile(string localFileName) { Paths.WriteFile(Paths.Local(localFileName), _content, false); }
     }
@@ -464,7 +460,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         public string LockLevelName { get { return LockLevel.ToString(); } }
         /// <summary>The version the change is based on.</summary>
         public int Version { get; internal set; }
-        public string SourceServerItem { get; internal set; }
+        internal string SourceServerItem { get; set; }
     }
 
     public class PendingSet
@@ -473,13 +469,11 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         {
             Name = ws.Name;
             OwnerName = ws.OwnerName;
-            Computer = ws.Computer;
             PendingChanges = changes;
         }
 
         public string Name { get; }
         public string OwnerName { get; }
-        public string Computer { get; }
         public PendingChange[] PendingChanges { get; }
     }
 
@@ -488,18 +482,15 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         internal readonly List<Failure> Failures = new List<Failure>();
 
         public int NumConflicts { get; internal set; }
-        public int NumFailures { get { return Failures.Count; } }
-        public int NumOperations { get; internal set; }
+        internal int NumOperations { get; set; }
         public bool HaveResolvableWarnings { get { return Failures.Count > 0; } }
         public Failure[] GetFailures() { return Failures.ToArray(); }
     }
 
     public class Failure
     {
-        internal Failure(string message, string localItem, string serverItem) { Message = message; LocalItem = localItem; ServerItem = serverItem; }
+        internal Failure(string message) { Message = message; }
         public string Message { get; }
-        public string LocalItem { get; }
-        public string ServerItem { get; }
     }
 
     public class Conflict
@@ -516,7 +507,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             TheirVersion = theirVersion;
         }
 
-        public int ConflictId { get; }
+        internal int ConflictId { get; }
         public string ServerPath { get; }
         public string LocalPath { get; }
         /// <summary>The base of the local change.</summary>
@@ -524,7 +515,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         /// <summary>The server version met.</summary>
         public int TheirVersion { get; }
         public Resolution Resolution { get; set; }
-        public bool IsResolved { get; internal set; }
+        internal bool IsResolved { get; set; }
     }
 
     public class Changeset
@@ -572,8 +563,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
     public class WorkItemCheckinInfo
     {
         public WorkItemCheckinInfo(WorkItem workItem, WorkItemCheckinAction action) { WorkItem = workItem; CheckinAction = action; }
-        public WorkItem WorkItem { get; }
-        public WorkItemCheckinAction CheckinAction { get; }
+        internal WorkItem WorkItem { get; }
+        internal WorkItemCheckinAction CheckinAction { get; }
     }
 
     public class PolicyOverrideInfo
@@ -595,14 +586,12 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             OwnerName = owner;
             Scope = string.IsNullOrEmpty(scope) ? "$/" : (Paths.IsServer(scope) ? Paths.Server(scope) : scope);
             Comment = comment;
-            LastModifiedDate = DateTime.Now;
         }
 
         public string Name { get; }
         public string OwnerName { get; internal set; }
         public string Scope { get; internal set; }
         public string Comment { get; }
-        public DateTime LastModifiedDate { get; internal set; }
 
         public Item[] Items
         {

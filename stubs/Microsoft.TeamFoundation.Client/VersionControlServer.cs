@@ -225,7 +225,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                         }
                     }
                 }
-                stored.LastModifiedDate = DateTime.Now;
                 return new[] { new LabelResult(stored.Name, stored.Scope) };
             }
         }

@@ -36,7 +36,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         }
 
         /// <summary>null when there is no such item.</summary>
-        public WorkItem GetWorkItem(int id)
+        internal WorkItem GetWorkItem(int id)
         {
             lock (_collection.Server.Sync)
             {
@@ -77,10 +77,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         private readonly List<WorkItem> _items;
 
         internal WorkItemCollection(List<WorkItem> items) { _items = items; }
-
-        public int Count { get { return _items.Count; } }
-
-        public WorkItem this[int index] { get { return _items[index]; } }
 
         public IEnumerator GetEnumerator() { return _items.GetEnumerator(); }
     }

@@ -29,7 +29,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public string Name { get; }
         public string OwnerName { get; }
-        public string Computer { get; }
+        internal string Computer { get; }
         public string DisplayName { get { return Name; } }
         public VersionControlServer VersionControlServer { get; }
         public bool HasCheckInPermission { get { return true; } }
@@ -587,8 +587,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     string server = ToServer(path);
                     if (server == null || MapServer(server) == null)
                     {
-                        status.Failures.Add(new Failure("No appropriate mapping exists for " + path + ".",
-                            Paths.IsServer(path) ? null : Paths.Local(path), server));
+                        status.Failures.Add(new Failure("No appropriate mapping exists for " + path + "."));
                         continue;
                     }
                     GetUnder(server, v ?? VersionSpec.Latest, r, o, status);
