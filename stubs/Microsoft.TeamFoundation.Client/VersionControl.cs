@@ -482,7 +482,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         internal readonly List<Failure> Failures = new List<Failure>();
 
         public int NumConflicts { get; internal set; }
-        internal int NumOperations { get; set; }
         public bool HaveResolvableWarnings { get { return Failures.Count > 0; } }
         public Failure[] GetFailures() { return Failures.ToArray(); }
     }

@@ -650,13 +650,11 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 {
                     Directory.CreateDirectory(local);
                     LocalVersions[item.Id] = their;
-                    status.NumOperations++;
                 }
                 else if (!exists)
                 {
                     emptiedFolders.Add(local);
                     LocalVersions.Remove(item.Id);
-                    status.NumOperations++;
                 }
                 return;
             }
@@ -722,7 +720,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 }
                 LocalVersions[item.Id] = target.ChangesetId;
             }
-            status.NumOperations++;
         }
 
         /// <summary>Counts and records a get conflict, unless the user already kept theirs against that version.</summary>
