@@ -1728,6 +1728,7 @@ namespace SourceControl
                             return false;
                         }
                     }
+                    return true;
                 }
                 return false;
             }

@@ -117,11 +117,12 @@ namespace Tests
             Assert.True(provider.MapWorkspace(false, false, "$/Plant/plant9", other));
             Assert.True(Directory.Exists(other));
             Assert.True(provider.CurrentWorkspace.IsLocalPathMapped(other));
-            provider.UnMapWorkspace("ws-plant1", other, "$/Plant/plant9");
+            Assert.True(provider.UnMapWorkspace("ws-plant1", other, "$/Plant/plant9"));
             Assert.False(provider.CurrentWorkspace.IsLocalPathMapped(other));
             Assert.True(provider.CurrentWorkspace.IsLocalPathMapped(p.Folder));
-            provider.UnMapWorkspace("ws-plant1");
+            Assert.True(provider.UnMapWorkspace("ws-plant1"));
             Assert.Empty(provider.CurrentWorkspace.Folders);
+            Assert.False(provider.UnMapWorkspace("ws-nosuch"));
         }
 
         [Fact]
