@@ -1694,6 +1694,7 @@ namespace SourceControl
                     Uri urlCollectionServer = new Uri(ServerURI);
                     TfsConfigurationServer tfsCollectionServer = TfsConfigurationServerFactory.GetConfigurationServer(urlCollectionServer);
                     ITeamProjectCollectionService tpcService = tfsCollectionServer.GetService<ITeamProjectCollectionService>();
+                    bool unmapped = false;
                     foreach (TeamProjectCollection pc in tpcService.GetCollections())
                     {
                         TfsTeamProjectCollection tpc = this.ConfigurationServer.GetTeamProjectCollection(pc.Id);
@@ -1720,15 +1721,14 @@ namespace SourceControl
                                 WorkingFolder folder = new WorkingFolder(serverPath, localPath);
                                 ws.DeleteMapping(folder);
                             }
+                            unmapped = true;
                         }
                         catch (Exception)
                         {
-                            // The first collection that fails to return the workspace ends the
-                            // loop, so collections after it are not visited.
-                            return false;
+                            // A collection that does not hold the workspace is skipped.
                         }
                     }
-                    return true;
+                    return unmapped;
                 }
                 return false;
             }

@@ -126,6 +126,22 @@ namespace Tests
         }
 
         [Fact]
+        public void AWorkspaceIsUnmappedInWhicheverCollectionHoldsIt()
+        {
+            Project p = new Project().Connected();
+            Project second = new Project("plant2", p.Uri);
+            string config = second.Config(second.Folder, second.ServerPath, "ws-plant2");
+            second.Provider.SetConfig(config.Replace(p.CollectionId.ToString(), Guid.NewGuid().ToString()));
+            second.Connected();
+            Assert.Equal(second.Folder, second.Provider.GetWorkspaceMappedFolder());
+
+            Assert.True(second.Provider.UnMapWorkspace("ws-plant2"));
+            Assert.Empty(second.Provider.CurrentWorkspace.Folders);
+            Assert.True(p.Provider.UnMapWorkspace("ws-plant1"));
+            Assert.Empty(p.Provider.CurrentWorkspace.Folders);
+        }
+
+        [Fact]
         public void AFolderMappedByAnotherWorkspaceIsTakenOnlyWhenOverwriting()
         {
             Project p = new Project().Connected();
