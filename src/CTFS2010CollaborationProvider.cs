@@ -860,8 +860,9 @@ namespace SourceControl
         }
 
         /// <summary>
-        /// Only empties the three path maps. Their properties rebuild them lazily on the next read,
-        /// so each call makes that read rescan disk and server.
+        /// Only empties the three path maps and deletes the temporary files that the latest-version
+        /// map named. Their properties rebuild them lazily on the next read, so each call makes
+        /// that read rescan disk and server.
         /// </summary>
         private bool RefreshList()
         {
@@ -872,8 +873,10 @@ namespace SourceControl
 
             try
             {
+                string[] parked;
                 lock (_localToServerLatestVersion)
                 {
+                    parked = this._localToServerLatestVersion.Values.ToArray();
                     this._localToServerLatestVersion.Clear();
                 }
                 lock (_localToServer)
@@ -883,6 +886,11 @@ namespace SourceControl
                 lock (_serverToLocal)
                 {
                     this._serverToLocal.Clear();
+                }
+                // The temporary copies of the server's latest content go with their entries.
+                foreach (string file in parked)
+                {
+                    File.Delete(file);
                 }
                 return true;
             }
@@ -1944,21 +1952,25 @@ namespace SourceControl
                 if (CurrentWorkspace != null)
                 {
                     bool gotsomething = false;
+                    serverFile = "";
                     // Keys are compared ignoring case by scanning every key, and the last match is
                     // used as the index below. BuildFileList lowercases the keys, so any casing of
-                    // the caller's path finds its entry.
-                    foreach (string _key in this.LocalToServer.Keys)
+                    // the caller's path finds its entry. The map is held while it is read, so the
+                    // background pass cannot clear or refill it in between.
+                    lock (_localToServer)
                     {
-                        if (sLocalFile.Equals(_key, StringComparison.OrdinalIgnoreCase))
+                        foreach (string _key in this.LocalToServer.Keys)
                         {
-                            sLocalFile = _key;
-                            gotsomething = true;
+                            if (sLocalFile.Equals(_key, StringComparison.OrdinalIgnoreCase))
+                            {
+                                sLocalFile = _key;
+                                gotsomething = true;
+                            }
                         }
-                    }
-                    serverFile = "";
-                    if (gotsomething)
-                    {
-                        serverFile = this.LocalToServer[sLocalFile];
+                        if (gotsomething)
+                        {
+                            serverFile = this.LocalToServer[sLocalFile];
+                        }
                     }
                     // Step0 - Check whether mapped
                     if ((serverFile == null) || (serverFile.Length <= 0))
@@ -2620,11 +2632,15 @@ namespace SourceControl
                                     File.Delete(localitem + bck);
                                 }
                                 File.Copy(localitem, localitem + bck, true);
-                                // Overwrite lets the Get replace the local file even if it is
-                                // writable. The user's content survives only through the "_bck"
-                                // copy made on the line before, so these two steps must stay in
-                                // this order.
-                                this.CurrentWorkspace.Get(fileEntries, VersionSpec.Latest, RecursionType.None, GetOptions.Overwrite);
+                                // The latest version is downloaded over the local file without a
+                                // Get, so the workspace keeps its local version and any pending
+                                // edit keeps its base. The user's content survives only through
+                                // the "_bck" copy made on the line before, so these two steps must
+                                // stay in this order.
+                                foreach (Item latest in this.CurrentWorkspace.VersionControlServer.GetItems(serveritem, VersionSpec.Latest, RecursionType.None).Items)
+                                {
+                                    latest.DownloadFile(localitem);
+                                }
 
                                 // Sometimes TFS does not release file when do get with version
                                 if (File.Exists(localitem + temp))
@@ -2682,28 +2698,27 @@ namespace SourceControl
                 try
                 {
                     int cnt = 0;
+                    // The map is counted and filled under one lock, so two threads that find it
+                    // empty do not fill it at the same time.
                     lock (_localToServer)
                     {
                         cnt = _localToServer.Count;
-                    }
-                    if (cnt <= 0)
-                    {
-                        List<String> files = CTFS2010CollaborationProvider.BuildFileList(this.AppPath);
-                        string serveritem = "";
-                        foreach (String localitem in files)
+                        if (cnt <= 0)
                         {
-                            try
+                            List<String> files = CTFS2010CollaborationProvider.BuildFileList(this.AppPath);
+                            string serveritem = "";
+                            foreach (String localitem in files)
                             {
-                                serveritem = this.CurrentWorkspace.GetServerItemForLocalItem(localitem);
-                            }
-                            catch (Exception ex)
-                            {
-                                String strDebug = ex.Message;
-                                serveritem = "";
-                            }
-                            if (serveritem.Length > 0)
-                            {
-                                lock (_localToServer)
+                                try
+                                {
+                                    serveritem = this.CurrentWorkspace.GetServerItemForLocalItem(localitem);
+                                }
+                                catch (Exception ex)
+                                {
+                                    String strDebug = ex.Message;
+                                    serveritem = "";
+                                }
+                                if (serveritem.Length > 0)
                                 {
                                     this._localToServer.Add(localitem, serveritem);
                                 }
@@ -3505,7 +3520,8 @@ namespace SourceControl
                 {
                     getOption = GetOptions.GetAll | GetOptions.Overwrite;
                     // Overwrite replaces writable local files. If conflicts still remain, each
-                    // server item is downloaded directly to the path outside the workspace.
+                    // server item is downloaded directly to its own local path, outside the
+                    // workspace's records.
                     statusOnCompletedPendingGetRequest = CurrentWorkspace.Get(paths, VersionSpec.Latest, RecursionType.Full, getOption);
                     conflicts = statusOnCompletedPendingGetRequest.NumConflicts;
                     if (conflicts == 0)
@@ -3520,10 +3536,10 @@ namespace SourceControl
                             case ItemType.Any:
                                 throw new ArgumentOutOfRangeException("ItemType returned was Any; expected File or Folder.");
                             case ItemType.File:
-                                item.DownloadFile(path);
+                                item.DownloadFile(CurrentWorkspace.GetLocalItemForServerItem(item.ServerItem));
                                 break;
                             case ItemType.Folder:
-                                Directory.CreateDirectory(path);
+                                Directory.CreateDirectory(CurrentWorkspace.GetLocalItemForServerItem(item.ServerItem));
                                 break;
                         }
                     }
@@ -3720,8 +3736,8 @@ namespace SourceControl
                     else
                     {
                         // The path is uppercased and one trailing backslash removed. A change
-                        // matches when its parent folder contains that text: "C:\Proj\" matches
-                        // "c:\proj\sub\a.xml" and also "c:\proj2\b.xml".
+                        // matches when its parent folder is that folder or lies under it:
+                        // "C:\Proj\" matches "c:\proj\sub\a.xml" but not "c:\proj2\b.xml".
                         path = path.ToUpper();
                         int numOfBackSlash = path.LastIndexOf('\\');
                         if (numOfBackSlash == (path.Length - 1))
@@ -3735,7 +3751,8 @@ namespace SourceControl
                             String localitem = pt.LocalItem;
                             String parentOfLocalitem = Path.GetDirectoryName(localitem);
                             parentOfLocalitem = parentOfLocalitem.ToUpper();
-                            foundMatch = parentOfLocalitem.IndexOf(path, StringComparison.OrdinalIgnoreCase) >= 0;
+                            foundMatch = parentOfLocalitem.Equals(path, StringComparison.OrdinalIgnoreCase)
+                                || parentOfLocalitem.StartsWith(path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
                             if (foundMatch)
                             {
                                 files.Add(localitem);
@@ -4054,22 +4071,26 @@ namespace SourceControl
                 {
                     string serverName = "";
                     bool fileFound = false;
-                    // Keys are matched ignoring case and the first match is kept.
-                    foreach (string _key in this.LocalToServer.Keys)
+                    // Keys are matched ignoring case and the first match is kept, with the map
+                    // held as in PerformRequestFileState.
+                    lock (_localToServer)
                     {
-                        if (!fileFound && fileName.Equals(_key, StringComparison.OrdinalIgnoreCase))
+                        foreach (string _key in this.LocalToServer.Keys)
                         {
-                            fileName = _key;
-                            fileFound = true;
+                            if (!fileFound && fileName.Equals(_key, StringComparison.OrdinalIgnoreCase))
+                            {
+                                fileName = _key;
+                                fileFound = true;
+                            }
                         }
-                    }
-                    if (fileFound)
-                    {
-                        serverName = this.LocalToServer[fileName];
-                    }
-                    else
-                    {
-                        return 0;
+                        if (fileFound)
+                        {
+                            serverName = this.LocalToServer[fileName];
+                        }
+                        else
+                        {
+                            return 0;
+                        }
                     }
 
                     TfsTeamProjectCollection tpc = this.ConfigurationServer.GetTeamProjectCollection(this.InstanceGUID);

@@ -78,7 +78,7 @@ namespace SourceControl
         }
         /// <summary>
         /// Each line of the cache file is "path|State". Lines without exactly one '|' are skipped.
-        /// Reading stops at the first empty line.
+        /// Reading stops at the first empty line or at the end of the file.
         /// </summary>
         public void LoadCacheFile()
         {
@@ -98,7 +98,7 @@ namespace SourceControl
                             // replace the previous entries rather than merging with them.
                             this._dicState.Clear();
                         }
-                        while ((szKey = reader.ReadLine()).Length > 0)
+                        while ((szKey = reader.ReadLine()) != null && szKey.Length > 0)
                         {
                             combo = szKey.Split(new char[] { '|' });
                             if (combo.Count() == 2)
@@ -153,13 +153,13 @@ namespace SourceControl
                     Dictionary<string, FileState> state = null;
                     lock (_dicState)
                     {
-                        // Only the reference is taken under the lock, so the loop below enumerates
-                        // the live dictionary without holding it.
+                        // The loop runs under the lock, so no other thread changes the dictionary
+                        // while it is written out.
                         state = _dicState;
-                    }
-                    foreach (KeyValuePair<string, FileState> data in state)
-                    {
-                        writer.WriteLine(data.Key + "|" + data.Value);
+                        foreach (KeyValuePair<string, FileState> data in state)
+                        {
+                            writer.WriteLine(data.Key + "|" + data.Value);
+                        }
                     }
                 }
             }
@@ -172,9 +172,12 @@ namespace SourceControl
         public string Debug()
         {
             string debug = "";
-            foreach (KeyValuePair<string, FileState> data in _dicState)
+            lock (_dicState)
             {
-                debug = debug + "\n" + data.Key + "|" + data.Value;
+                foreach (KeyValuePair<string, FileState> data in _dicState)
+                {
+                    debug = debug + "\n" + data.Key + "|" + data.Value;
+                }
             }
             return debug;
         }

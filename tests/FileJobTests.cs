@@ -182,6 +182,15 @@ namespace Tests
             states[a] = FileState.CheckedOut;
             states.SaveCacheFile();
             Assert.Equal(FileState.CheckedOut, new FileStateDictionary(cache)[a]);
+            // A save while another thread adds states still writes every state it started with.
+            Thread adder = new Thread(() => { for (int i = 0; i < 20000; i++) states.Add("f" + i, FileState.Added); });
+            adder.Start();
+            while (adder.IsAlive)
+            {
+                int count = states.Count;
+                states.SaveCacheFile();
+                Assert.True(File.ReadAllLines(cache).Length >= count);
+            }
 
             // A provider connecting to the same workspace fills its cache from the server on its own.
             CTFS2010CollaborationProvider studio = new CTFS2010CollaborationProvider();
@@ -215,6 +224,21 @@ namespace Tests
             Assert.True(second.Provider.CheckIn(theirs));
             Assert.Equal(first, p.Provider.GetFileChangeSet(a));
             Assert.True(p.Provider.GetFileChangeSet(a, true) > first);
+        }
+
+        [Fact]
+        public void AFileIsFoundWhileAnotherThreadRebuildsThePathMaps()
+        {
+            Project p = new Project().Connected();
+            string[] files = p.CheckedIn(Enumerable.Range(0, 40).SelectMany(i => new[] { "f" + i + ".txt", "x" }).ToArray()).ToArray();
+            int changeset = p.Provider.GetFileChangeSet(files[0], true);
+            // Each state asked of a file not in the cache empties the maps and fills them again.
+            Thread other = new Thread(() => { for (int i = 0; i < 100; i++) p.Provider.GetFileState(Path.Combine(p.Folder, "none" + i + ".txt")); });
+            other.Start();
+            foreach (string file in files)
+                Assert.Equal(FileState.Unchecked, p.Provider.GetFileState(file));
+            while (other.IsAlive)
+                Assert.Equal(changeset, p.Provider.GetFileChangeSet(files[0], true));
         }
     }
 }

@@ -67,6 +67,13 @@ namespace Tests
 
             Assert.True(theirs.Provider.GetLatestVersion(theirFile, true));
             Assert.Equal("two", File.ReadAllText(theirFile));
+
+            // A folder whose pended add clashes with mine's check-in: each item goes to its own path.
+            theirs.Write("b.txt", "theirs");
+            Assert.True(theirs.Provider.Add(Path.Combine(theirs.Folder, "b.txt")));
+            mine.CheckedIn("b.txt", "mine");
+            Assert.True(theirs.Provider.GetLatestVersion(theirs.Folder, true));
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(theirs.Folder, "b.txt")));
         }
 
         [Fact]
@@ -74,9 +81,11 @@ namespace Tests
         {
             TheirsEdit();
             MineChecksInTwo();
+            int version = theirs.Provider.GetFileChangeSet(theirFile);
             string parked = theirs.Provider.LocalToServerLatestVersion[theirFile];
             Assert.Equal("two", File.ReadAllText(parked));
             Assert.Equal("theirs", File.ReadAllText(theirFile));
+            Assert.Equal(version, theirs.Provider.GetFileChangeSet(theirFile));
             Assert.False(File.Exists(theirFile + "_bck") || File.Exists(theirFile + "_svr"));
         }
 
