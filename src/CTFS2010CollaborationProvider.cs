@@ -2620,8 +2620,6 @@ namespace SourceControl
                             }
                             if (serveritem.Length > 0)
                             {
-                                string[] fileEntries = { localitem };
-
                                 // Sometimes TFS does not release file when do get with version
                                 if (File.Exists(localitem + bck))
                                 {
