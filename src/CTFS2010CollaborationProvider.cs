@@ -766,7 +766,7 @@ namespace SourceControl
             PendingSet _nonused = null;
             return this.GetFilePendingChange(fileName, ref _nonused);
         }
-        private PendingChange GetFilePendingChange(String fileName, ref PendingSet _changeset)
+        private PendingChange GetFilePendingChange(String fileName, ref PendingSet _pendingSet)
         {
             PendingChange returnValue = null;
 
@@ -776,15 +776,15 @@ namespace SourceControl
             // Null workspace and owner filters return pending sets of every workspace and user
             // under the server path. The first change whose server path matches ignoring case is
             // returned.
-            PendingSet[] obj = CurrentWorkspace.VersionControlServer.QueryPendingSets(new String[] { this._workspaceServerPath }, RecursionType.Full, null, null);
-            foreach (PendingSet changeset in obj)
+            PendingSet[] pendingSets = CurrentWorkspace.VersionControlServer.QueryPendingSets(new String[] { this._workspaceServerPath }, RecursionType.Full, null, null);
+            foreach (PendingSet pendingSet in pendingSets)
             {
-                foreach (PendingChange change in changeset.PendingChanges)
+                foreach (PendingChange change in pendingSet.PendingChanges)
                 {
                     string serveritemchanged = change.ServerItem.ToLower();
                     if (serveritem.CompareTo(serveritemchanged) == 0)
                     {
-                        _changeset = changeset;
+                        _pendingSet = pendingSet;
                         returnValue = change;
                         return returnValue;
                     }
@@ -798,17 +798,17 @@ namespace SourceControl
         /// </summary>
         public void ShowLockedFiles()
         {
-            PendingSet[] obj = CurrentWorkspace.VersionControlServer.QueryPendingSets(new String[] { this._workspaceServerPath }, RecursionType.Full, null, null);
-            string message = String.Format("Found {0} pending sets under {1}. Searching for Locks...", obj.Length, this._workspaceServerPath);
+            PendingSet[] pendingSets = CurrentWorkspace.VersionControlServer.QueryPendingSets(new String[] { this._workspaceServerPath }, RecursionType.Full, null, null);
+            string message = String.Format("Found {0} pending sets under {1}. Searching for Locks...", pendingSets.Length, this._workspaceServerPath);
             MessageBox.Show(message);
 
-            foreach (PendingSet changeset in obj)
+            foreach (PendingSet pendingSet in pendingSets)
             {
-                foreach (PendingChange change in changeset.PendingChanges)
+                foreach (PendingChange change in pendingSet.PendingChanges)
                 {
                     if (change.IsLock)
                     {
-                        message = String.Format("{0} : Locked for {1} by {2}", change.ServerItem, change.LockLevelName, changeset.OwnerName);
+                        message = String.Format("{0} : Locked for {1} by {2}", change.ServerItem, change.LockLevelName, pendingSet.OwnerName);
                         MessageBox.Show(message);
                     }
                 }
@@ -2070,9 +2070,9 @@ namespace SourceControl
             int version = -1;
             ItemSpec[] items = { new ItemSpec(sLocalFile, RecursionType.None) };
             LocalVersion[][] versions = this.CurrentWorkspace.GetLocalVersions(items, false);
-            foreach (LocalVersion[] foo in versions)
+            foreach (LocalVersion[] localVersions in versions)
             {
-                foreach (LocalVersion vers in foo)
+                foreach (LocalVersion vers in localVersions)
                 {
                     version = vers.Version;
                 }
@@ -3372,7 +3372,7 @@ namespace SourceControl
             // Defaults
             String projectId = "0";
             String changeId = "0";
-            string projectName = "localhost";
+            string machineName = "localhost";
             String modifiedTime = "0";
 
             bool alreadyExists = false;
@@ -3398,7 +3398,7 @@ namespace SourceControl
                         }
                         if (properties.Count() > 2)
                         {
-                            projectName = properties[2];
+                            machineName = properties[2];
                         }
                         if (properties.Count() > 3)
                         {
@@ -3421,10 +3421,10 @@ namespace SourceControl
             using (StreamWriter sw = new StreamWriter(collabControlFile, true))
             {
                 changeId = scopeChangeID.ToString();
-                projectName = Environment.MachineName;
+                machineName = Environment.MachineName;
                 DateTime dt = DateTime.Now;
                 modifiedTime = dt.ToString();
-                sw.WriteLine(projectId + "|" + changeId + "|" + projectName + "|" + modifiedTime);
+                sw.WriteLine(projectId + "|" + changeId + "|" + machineName + "|" + modifiedTime);
             }
 
             //Check in
@@ -3737,10 +3737,10 @@ namespace SourceControl
                         // matches when its parent folder is that folder or lies under it:
                         // "C:\Proj\" matches "c:\proj\sub\a.xml" but not "c:\proj2\b.xml".
                         path = path.ToUpper();
-                        int numOfBackSlash = path.LastIndexOf('\\');
-                        if (numOfBackSlash == (path.Length - 1))
+                        int lastBackSlash = path.LastIndexOf('\\');
+                        if (lastBackSlash == (path.Length - 1))
                         {
-                            path = path.Remove(numOfBackSlash, 1);
+                            path = path.Remove(lastBackSlash, 1);
                         }
 
                         bool foundMatch = false;
@@ -3992,7 +3992,7 @@ namespace SourceControl
                     if (CurrentWorkspace != null)
                     {
                         string labelUser = CurrentWorkspace.OwnerName;
-                        string labelName = alForm.Control.Path;
+                        string labelScope = alForm.Control.Path;
                         string labelComment = alForm.Control.Comment;
                         VersionControlLabel labelToApply = null;
                         if (alForm.Control.Type == VersionControlType.Label)
@@ -4001,11 +4001,11 @@ namespace SourceControl
                             // owned by the workspace owner. With no exact match, a new label is
                             // made.
                             VersionControlLabel[] searchLabel = CurrentWorkspace.VersionControlServer.QueryLabels(alForm.Control.ExistingLabel, serverPath, labelUser, true);
-                            foreach (VersionControlLabel obj in searchLabel)
+                            foreach (VersionControlLabel label in searchLabel)
                             {
-                                if (obj.Name == alForm.Control.ExistingLabel)
+                                if (label.Name == alForm.Control.ExistingLabel)
                                 {
-                                    labelToApply = obj;
+                                    labelToApply = label;
                                 }
                             }
                         }
@@ -4013,7 +4013,7 @@ namespace SourceControl
                         if (labelToApply == null)
                         {
                             // The dialog's path serves as the label scope.
-                            labelToApply = new VersionControlLabel(CurrentWorkspace.VersionControlServer, alForm.Control.LabelName, labelUser, labelName, labelComment);
+                            labelToApply = new VersionControlLabel(CurrentWorkspace.VersionControlServer, alForm.Control.LabelName, labelUser, labelScope, labelComment);
                         }
 
                         if (labelToApply != null)
