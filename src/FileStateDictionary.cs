@@ -150,13 +150,11 @@ namespace SourceControl
                     File.Delete(_cacheFilePath);
                 using (StreamWriter writer = new StreamWriter(_cacheFilePath, true))
                 {
-                    Dictionary<string, FileState> state = null;
                     lock (_dicState)
                     {
                         // The loop runs under the lock, so no other thread changes the dictionary
                         // while it is written out.
-                        state = _dicState;
-                        foreach (KeyValuePair<string, FileState> data in state)
+                        foreach (KeyValuePair<string, FileState> data in _dicState)
                         {
                             writer.WriteLine(data.Key + "|" + data.Value);
                         }
@@ -183,8 +181,7 @@ namespace SourceControl
         }
         public void Add(string key, FileState value)
         {
-            string szKey = key;
-            szKey = szKey.ToLower();
+            string szKey = key.ToLower();
             lock (_dicState)
             {
                 _dicState.Add(szKey, value);
@@ -193,11 +190,10 @@ namespace SourceControl
 
         public void Remove(string key)
         {
-            string szkey = key;
-            szkey = szkey.ToLower();
+            string szKey = key.ToLower();
             lock (_dicState)
             {
-                _dicState.Remove(szkey);
+                _dicState.Remove(szKey);
             }
         }
 
@@ -215,8 +211,7 @@ namespace SourceControl
         }
         public bool ContainsKey(string key)
         {
-            string szKey = key;
-            szKey = szKey.ToLower();
+            string szKey = key.ToLower();
             bool bHave = false;
             lock (_dicState)
             {
@@ -233,8 +228,7 @@ namespace SourceControl
         {
             get
             {
-                string szKey = key;
-                szKey = szKey.ToLower();
+                string szKey = key.ToLower();
                 FileState ret;
                 try
                 {
@@ -251,8 +245,7 @@ namespace SourceControl
             }
             set
             {
-                string szKey = key;
-                szKey = szKey.ToLower();
+                string szKey = key.ToLower();
                 try
                 {
                     lock (_dicState)
