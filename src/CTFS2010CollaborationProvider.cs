@@ -583,7 +583,6 @@ namespace SourceControl
             string strAssembly = "Microsoft.TeamFoundation.Client";
             try
             {
-                Assembly myLocalAssembly = Assembly.GetExecutingAssembly();
                 // LoadWithPartialName returns null when the assembly is not found. Reading
                 // Location then throws, and the catch reports it as missing.
                 Assembly asmVerControlClient = Assembly.LoadWithPartialName(strAssembly);
@@ -627,7 +626,7 @@ namespace SourceControl
                 int iLeft;
                 int iRight;
 
-                iLeft = (int)(newLen / 2);
+                iLeft = newLen / 2;
                 output = input.Substring(0, iLeft);
                 iRight = n - iLeft;
                 output = output + input.Substring(iRight, iLeft);
@@ -1909,7 +1908,6 @@ namespace SourceControl
                         this.StatusCode = 1; // Authenticated
                     }
 
-                    System.Net.NetworkCredential credNW = _tfsServer.Credentials.GetCredential(new Uri(ServerURI), "Basic");
                     // User is replaced by the server's display name. It feeds generated workspace
                     // names and the cache file name.
                     this.User = _tfsServer.AuthorizedIdentity.DisplayName;
@@ -2258,8 +2256,7 @@ namespace SourceControl
             while (keepGoing)
             {
                 RefreshList();
-                Dictionary<string, string> _all = this.LocalToServer;
-                if (_all.Count > 0)
+                if (this.LocalToServer.Count > 0)
                 {
                     // States are built into a separate dictionary and copied into the shared cache
                     // under its lock. A pass that fails leaves the shared cache as it was.
@@ -2954,7 +2951,7 @@ namespace SourceControl
                 if (!String.IsNullOrEmpty(_localPath) && !String.IsNullOrEmpty(_fileExtensionForWildCard) &&
                     Directory.Exists(_localPath))
                 {
-                    localFiles = localFiles = Directory.GetFiles(_localPath, _fileExtensionForWildCard, SearchOption.TopDirectoryOnly);
+                    localFiles = Directory.GetFiles(_localPath, _fileExtensionForWildCard, SearchOption.TopDirectoryOnly);
                 }
 
                 if (!String.IsNullOrEmpty(_localPath) && string.IsNullOrEmpty(_fileExtensionForWildCard) &&
@@ -3860,8 +3857,7 @@ namespace SourceControl
                 sLocalFile = sLocalFile.ToLower();
                 if (FileStateCache.ContainsKey(sLocalFile))
                 {
-                    FileState returnValue = FileStateCache[sLocalFile];
-                    return returnValue;
+                    return FileStateCache[sLocalFile];
                 }
 
                 // Last ditch effort to retrieve these records
@@ -3870,8 +3866,7 @@ namespace SourceControl
                 // request below still decides the returned value.
                 if (FileStateCache.Count <= 0)
                 {
-                    Dictionary<string, string> _all = this.LocalToServer;
-                    if (_all.Count > 0)
+                    if (this.LocalToServer.Count > 0)
                     {
                         RefreshCacheFileState();
                     }
@@ -3935,8 +3930,7 @@ namespace SourceControl
                         {
                             sourcePath = cbform.Control.Source;
                             String bName = cbform.Control.Target;
-                            int cbResult = CurrentWorkspace.VersionControlServer.CreateBranch(sourcePath, bName, VersionSpec.Latest);
-                            return cbResult;
+                            return CurrentWorkspace.VersionControlServer.CreateBranch(sourcePath, bName, VersionSpec.Latest);
                         }
                     }
                 }
@@ -3981,8 +3975,6 @@ namespace SourceControl
                 DialogResult result = alForm.ShowDialog();
                 if (result == DialogResult.OK)
                 {
-                    VersionControlType labelType = alForm.Control.Type;
-                    string existingLabel = alForm.Control.ExistingLabel;
                     string serverPath = alForm.Control.Path;
 
                     // To convert to local paths again

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Net;
 using Microsoft.TeamFoundation.Framework;
 using Microsoft.TeamFoundation.Framework.Client;
 using Microsoft.TeamFoundation.Framework.Common;
@@ -189,13 +188,11 @@ namespace Microsoft.TeamFoundation.Client
         public TfsConfigurationServer(Uri uri, UICredentialsProvider provider)
         {
             Uri = uri;
-            Credentials = new NetworkCredential(Environment.UserName, "", Environment.UserDomainName);
             AuthorizedIdentity = new TeamFoundationIdentity(Environment.UserName);
         }
 
         public Uri Uri { get; }
         public bool HasAuthenticated { get; private set; }
-        public ICredentials Credentials { get; }
         public TeamFoundationIdentity AuthorizedIdentity { get; }
 
         /// <summary>Only a server on this machine answers.</summary>
